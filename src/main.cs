@@ -293,6 +293,8 @@ namespace lorroVio
                 catch
                 {
                 }
+                cardPrinter = null;
+                connection = null;
             }
         }
 
