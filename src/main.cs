@@ -570,7 +570,7 @@ namespace lorroVio
             {
                 rvalue = PrinterRetcodes.RC_ERROR_PRINTWRAP_CLOSED;
             }
-            else if (position == PrinterLocations.plContactlessAntenna || position == PrinterLocations.plRfid125KhzCoupler || position == PrinterLocations.plMifareAntenna || position == PrinterLocations.plDesfireAntenna)
+            else if (position == PrinterLocations.plSmartcardCoupler || position == PrinterLocations.plContactlessAntenna || position == PrinterLocations.plRfid125KhzCoupler || position == PrinterLocations.plMifareAntenna || position == PrinterLocations.plDesfireAntenna)
             {
                 /* Printer command: Contactless smart card encoding */
                 if (!cardPrinter.HasSmartCardEncoder())
@@ -579,7 +579,7 @@ namespace lorroVio
                 }
                 else
                 {
-                    if (!ConfigureContactlessJobSettings(cardPrinter))
+                    if (!(position == PrinterLocations.plSmartcardCoupler ? ConfigureSmartCardJobSettings(cardPrinter) : ConfigureContactlessJobSettings(cardPrinter)))
                     {
                         rvalue = PrinterRetcodes.RC_ERROR_ENCODER_NOT_SUPPORTED;
                     }
@@ -599,7 +599,7 @@ namespace lorroVio
                             else
                             {
                                 cardInEncoder = true;
-                                if (!ContactlessReaderOpen())
+                                if (position != PrinterLocations.plSmartcardCoupler && !ContactlessReaderOpen())
                                 {
                                     rvalue = PrinterRetcodes.RC_ERROR_ENCODER_NOT_SUPPORTED;
                                 }

@@ -81,6 +81,17 @@ namespace lorroVio.Tests
         }
 
         [Fact]
+        public void InsertCard_AtSmartcardCoupler_HoldsCardAtContactStation()
+        {
+            printer.OpenPrinter(ZC300);
+            Assert.Equal(RC_SUCCESS, printer.InsertCard(plSmartcardCoupler));
+            printer.InsertCard(plFrontSide);
+            Environment.SetEnvironmentVariable("ZEBRA_ENCODERS", "mifare,hf");
+            Assert.Equal(RC_ERROR_ENCODER_NOT_SUPPORTED, printer.InsertCard(plSmartcardCoupler));
+            Assert.Contains("Printer: card of job 1 fed to the contact station\nPrinter: card of job 1 resumed and ejected\n", output.ToString());
+        }
+
+        [Fact]
         public void EjectCard_EjectsCard()
         {
             printer.OpenPrinter(ZC300);
