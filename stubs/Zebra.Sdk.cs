@@ -240,14 +240,9 @@ namespace Zebra.Sdk.Card.Printer
         public void Cancel(int jobId)
         {
             CheckAnswers();
-            if (jobId == cardJobId)
+            if (jobs[jobId - 1].PrintStatus == "in_progress") // only the job of the card at a station
             {
                 MoveCard("cancelled and rejected", "cancelled", "reject");
-            }
-            else if (jobs[jobId - 1].PrintStatus == "in_progress")
-            {
-                jobs[jobId - 1].PrintStatus = "cancelled";
-                System.Console.WriteLine("Printer: job " + jobId + " cancelled");
             }
         }
 
