@@ -1,5 +1,3 @@
-using lorroVio;
-
 namespace lorroVio.Example
 {
     // Does what a COM client of lorroVio.ZebraZCWrapper does: reads the serial number of the card

@@ -291,7 +291,6 @@ namespace Zebra.Sdk.Card.Printer
     public class ZmotifSettingsHelper
     {
         private readonly ZebraCardPrinter printer;
-        private readonly Dictionary<string, int> contactlessOffsets = new Dictionary<string, int>();
 
         internal ZmotifSettingsHelper(ZebraCardPrinter printer)
         {
@@ -300,8 +299,7 @@ namespace Zebra.Sdk.Card.Printer
 
         public void SetContactlessSmartCardOffset(string cardType, int offset)
         {
-            printer.CheckAnswers();
-            contactlessOffsets[cardType] = offset;
+            printer.CheckAnswers(); // the simulated encoder reads at any offset
         }
     }
 }
