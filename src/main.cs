@@ -435,7 +435,7 @@ namespace lorroVio
             //Here we begin to wait for the card to be present. Timeout is reset for detection of 
             //failed card feed.
             bool waitingForCard = false;
-            long tStartWaitingFed = Math.Abs(Environment.TickCount);
+            int tStartWaitingFed = Environment.TickCount;
 
             // poll the printer for the job status
             while (true)
@@ -445,7 +445,7 @@ namespace lorroVio
                 //Initialize timeout if we haven't started waiting
                 if (!waitingForCard)
                 {
-                    tStartWaitingFed = Math.Abs(Environment.TickCount);
+                    tStartWaitingFed = Environment.TickCount;
                 }
 
                 //Update whether or not we are waiting for a card
@@ -502,7 +502,7 @@ namespace lorroVio
                     // Check if we are stuck waiting when we should be waiting for a card and then cancel the job
                     if (eStatus.PrintStatus.Contains("in_progress") & waitingForCard)
                     {
-                        if (Math.Abs(Environment.TickCount) > (long)(tStartWaitingFed + CARD_FEED_TIMEOUT))
+                        if (unchecked(Environment.TickCount - tStartWaitingFed) > CARD_FEED_TIMEOUT)
                         {
                             if (Verbose)
                             {
@@ -592,7 +592,8 @@ namespace lorroVio
                         }
                         else
                         {
-                            if (PollJobStatus(jobId, cardPrinter).ErrorInfo.Value != 0)
+                            JobStatusInfo jobStatus = PollJobStatus(jobId, cardPrinter);
+                            if (jobStatus.ErrorInfo.Value != 0 || jobStatus.PrintStatus.Contains("cancelled"))
                             {
                                 rvalue = PrinterRetcodes.RC_ERROR_PRINTWRAP_CANT_FEED;
                             }

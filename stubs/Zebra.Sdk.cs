@@ -189,9 +189,10 @@ namespace Zebra.Sdk.Card.Printer
             jobSettings.Clear();
             if (cardsInFeeder == 0)
             {
-                job.PrintStatus = "error";
-                job.ErrorInfo = new ErrorInfo { Value = 4011, Description = "Out of cards" };
-                System.Console.WriteLine("Printer: job " + jobs.Count + " cannot feed a card: out of cards");
+                job.PrintStatus = "in_progress";
+                job.CardPosition = "feeding";
+                job.AlarmInfo = new AlarmInfo { Value = 4011, Description = "Out of cards" };
+                System.Console.WriteLine("Printer: job " + jobs.Count + " waits for a card: out of cards");
                 return jobs.Count;
             }
             cardsInFeeder--;
@@ -240,7 +241,12 @@ namespace Zebra.Sdk.Card.Printer
         public void Cancel(int jobId)
         {
             CheckAnswers();
-            if (jobs[jobId - 1].PrintStatus == "in_progress") // only the job of the card at a station
+            if (jobs[jobId - 1].CardPosition == "feeding")
+            {
+                jobs[jobId - 1].PrintStatus = "cancelled";
+                System.Console.WriteLine("Printer: job " + jobId + " cancelled");
+            }
+            else if (jobs[jobId - 1].PrintStatus == "in_progress") // only the job of the card at a station
             {
                 MoveCard("cancelled and rejected", "cancelled", "reject");
             }
