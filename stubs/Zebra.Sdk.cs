@@ -241,12 +241,13 @@ namespace Zebra.Sdk.Card.Printer
         public void Cancel(int jobId)
         {
             CheckAnswers();
-            if (jobs[jobId - 1].CardPosition == "feeding")
+            JobStatusInfo job = jobs[jobId - 1];
+            if (job.CardPosition == "feeding")
             {
-                jobs[jobId - 1].PrintStatus = "cancelled";
+                job.PrintStatus = "cancelled";
                 System.Console.WriteLine("Printer: job " + jobId + " cancelled");
             }
-            else if (jobs[jobId - 1].PrintStatus == "in_progress") // only the job of the card at a station
+            else if (job.PrintStatus == "in_progress") // only the job of the card at a station
             {
                 MoveCard("cancelled and rejected", "cancelled", "reject");
             }
