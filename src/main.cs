@@ -386,10 +386,10 @@ namespace lorroVio
             bool connectionSuccessful = true;
             try
             {
-                /* .10 >> 1: Connect to host */
+                /* Connect to host */
                 readerLib = new ReaderLib();
 
-                /* .10 >> 2: Get the smart card readers attached to the host. */
+                /* Get the smart card readers attached to the host. */
                 smartCardReaders = readerLib.GetSmartCardReaders();
                 foreach (var reader in smartCardReaders)
                 {
@@ -658,7 +658,7 @@ namespace lorroVio
 
             if (cardPrinter != null)
             {
-                /* .40 >> 1: Create a new instance the SmartCardLib class */
+                /* Create a new instance the SmartCardLib class */
                 SmartCardLib smartCardLib = null;
 
                 if (readerLib != null)
@@ -673,10 +673,10 @@ namespace lorroVio
                             {
                                 byte[] ATR;
 
-                                /* .40 >> 2: Connect to a card on a reader using winscard */
+                                /* Connect to a card on a reader using winscard */
                                 smartCardLib.Contactless.CardConnect(reader, out ATR);
 
-                                /* .40.2 >> 4: Send a command to the card */
+                                /* Send a command to the card */
                                 byte[] cmd = { 0xff, 0xca, 0x00, 0x00, 0x00 };
                                 byte[] response;
                                 smartCardLib.Contactless.CardTransmitAndReceive(cmd, out response);
@@ -688,7 +688,7 @@ namespace lorroVio
                                     serNr = string.Format("{0:X2}", b) + serNr;
                                 }
 
-                                /* .40 >> 5: Disconnect from card */
+                                /* Disconnect from card */
                                 smartCardLib.Contactless.CardDisconnect();
 
                                 rvalue = serNr.Trim();
