@@ -227,11 +227,10 @@ namespace lorroVio
 
         private string GetPrinterUsbName(string printerName)
         {
-            List<string> usbPrefixes = new List<string>();
             string printerUsbName = "";
             string currentUsbId = "";
 
-            usbPrefixes = GetPrinterUsbPrefixes(printerName);
+            List<string> usbPrefixes = GetPrinterUsbPrefixes(printerName);
             if (usbPrefixes.Count == 0)
             {
                 throw new Exception("USB name prefix could not be found");
@@ -431,7 +430,7 @@ namespace lorroVio
         /// </summary>
         private JobStatusInfo PollJobStatus(int jobId, ZebraCardPrinter zebraCardPrinter)
         {
-            JobStatusInfo eStatus = new JobStatusInfo();
+            JobStatusInfo eStatus;
             //Here we begin to wait for the card to be present. Timeout is reset for detection of 
             //failed card feed.
             bool waitingForCard = false;
