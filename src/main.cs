@@ -61,9 +61,9 @@ namespace lorroVio
             , plMagneticStripCoupler = 0x0100
             , plSmartcardCoupler = 0x0200
             , plContactlessAntenna = 0x0400
-            , plRfid125KhzCoupler = 0x0400 + 1
-            , plMifareAntenna = 0x0400 + 2
-            , plDesfireAntenna = 0x0400 + 4
+            , plRfid125KhzCoupler = plContactlessAntenna + 1
+            , plMifareAntenna = plContactlessAntenna + 2
+            , plDesfireAntenna = plContactlessAntenna + 4
         };
 
         private List<string> smartCardReaders;
