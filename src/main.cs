@@ -633,20 +633,13 @@ namespace lorroVio
         {
             if (cardPrinter != null)
             {
-                if (cardPrinter != null)
+                if (cardInEncoder)
                 {
-                    if (cardInEncoder)
-                    {
-                        cardPrinter.Abort(true);
-                    }
-                    else
-                    {
-                        cardPrinter.Reject();
-                    }
+                    cardPrinter.Abort(true);
                 }
                 else
                 {
-                    cardPrinter.Cancel(jobId);
+                    cardPrinter.Reject();
                 }
             }
             cardInEncoder = false;
